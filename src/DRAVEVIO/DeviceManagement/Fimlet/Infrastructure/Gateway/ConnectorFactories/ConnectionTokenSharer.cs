@@ -1,0 +1,6 @@
+using DRAVEVIO.DeviceManagement.Fimlet.Helpers;
+
+
+namespace DRAVEVIO.DeviceManagement.Fimlet.Infrastructure.Gateway.ConnectorFactories
+{
+}
