@@ -1,4 +1,3 @@
-using DRAVEVIO.DeviceManagement.Fimlet.Helpers;
 using DRAVEVIO.DeviceManagement.Fimlet.Interfaces.V1.Gateway;
 using System.Collections.Generic;
 using System.Threading.Tasks;

@@ -1,8 +1,6 @@
 using System.Threading.Tasks;
 using System.Xml.Linq;
 
-using DRAVEVIO.DeviceManagement.Fimlet.Helpers;
-using DRAVEVIO.DeviceManagement.Fimlet.Infrastructure.Gateway.Xml.Infrastructure;
 using DRAVEVIO.DeviceManagement.Fimlet.Interfaces.V1.Gateway;
 
 namespace DRAVEVIO.DeviceManagement.Fimlet.Infrastructure.Gateway

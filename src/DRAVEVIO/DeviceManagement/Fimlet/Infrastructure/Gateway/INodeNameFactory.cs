@@ -1,6 +1,3 @@
-using DRAVEVIO.DeviceManagement.Fimlet.Helpers;
-using DRAVEVIO.DeviceManagement.Fimlet.Infrastructure.Gateway.Xml;
-using DRAVEVIO.DeviceManagement.Fimlet.Infrastructure.Gateway.Xml.Infrastructure;
 using DRAVEVIO.DeviceManagement.Fimlet.Interfaces.V1.Gateway;
 using System.Xml.Linq;
 

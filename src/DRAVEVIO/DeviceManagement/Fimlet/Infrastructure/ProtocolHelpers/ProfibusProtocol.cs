@@ -4,7 +4,6 @@ using System.Xml.Linq;
 using System.Globalization;
 using System.Diagnostics;
 using System.Text;
-using DRAVEVIO.FieldDevice.Communication.Services.Utility;
 
 namespace DRAVEVIO.DeviceManagement.Fimlet.Infrastructure.ProtocolHelpers
 {

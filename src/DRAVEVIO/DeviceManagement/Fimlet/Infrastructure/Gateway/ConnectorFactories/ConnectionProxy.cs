@@ -6,7 +6,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Xml.Linq;
-using DRAVEVIO.DeviceManagement.Fimlet.Interfaces.V1.Enterprise;
 using DRAVEVIO.DeviceManagement.Fimlet.Interfaces.V1.Gateway;
 using DRAVEVIO.DeviceManagement.Fimlet.Interfaces.V1.Gateway.NodeAttributes;
 using DRAVEVIO.DeviceManagement.Fimlet.Interfaces.V1.Infrastructure;

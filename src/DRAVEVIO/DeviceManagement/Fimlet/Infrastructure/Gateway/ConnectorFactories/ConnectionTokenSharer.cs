@@ -1,4 +1,3 @@
-using DRAVEVIO.DeviceManagement.Fimlet.Helpers;
 
 
 namespace DRAVEVIO.DeviceManagement.Fimlet.Infrastructure.Gateway.ConnectorFactories

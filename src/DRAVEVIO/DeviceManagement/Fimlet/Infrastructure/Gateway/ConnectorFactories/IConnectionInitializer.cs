@@ -1,4 +1,3 @@
-using DRAVEVIO.DeviceManagement.Fimlet.Helpers;
 
 using System.Threading.Tasks;
 
