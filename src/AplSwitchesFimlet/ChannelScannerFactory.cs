@@ -103,7 +103,7 @@ namespace AplSwitchesFimlet
                         new XAttribute(ChannelAttributeName, 'S')));
                 }
 
-                await scanNotification(ScanState.ScanComplete, scannedChannels);
+                await scanNotification(ScanState.Completed, scannedChannels);
             }
 
             /// <summary>

@@ -26,24 +26,24 @@ namespace AplSwitchesFimlet
             // One channel node type instance is shared by both gateway types, so its scanner, name
             // factories and connector are reused for either switch model.
             var profibusPaChannelNodeType = new ChannelNodeType(
-                nodeTypeName: "ProfibusPa", 
-                nodeTypeName_Obsolete: "profibus_pa", 
-                transferMode: null, 
+                scannedNodeElementName: "ProfibusPa", 
+                communicationProfile: "profibus_pa", 
+                communicationDirection: null, 
                 channelNameFactory: new ChannelNameFactory(), 
                 scannerFactory: new ProfibusScannerFactory(), 
-                channelSubNodeNameFactory: new ChannelNameFactory(), 
-                labelProvider: null, 
+                sourceNameFactory: new ChannelNameFactory(), 
+                addressSetterFactory: null, 
                 connectorFactory: new GenericConnectorFactory(
                     transferRequestForwarder: new ProfibusTransferRequestForwarder(), 
                     connectionTokenSharingMode: ConnectionTokenSharingMode.None, 
-                    connectionTokenFactory: null, 
-                    tokenSettingsFactory: null, 
-                    sessionTimeoutInMinutes: 1));
+                    connectionTokenRequestor: null, 
+                    connectionInitializer: null, 
+                    maxPendingExecutionContextsPerChannel: 1));
 
             // Both gateway entries use the same node type name "profinet_io"; the device type
             // value in the device type info is what tells the two models apart.
             gatewayNodeTypes.Add(new GatewayNodeType(
-                nodeTypeName: "profinet_io", 
+                communicationProfile: "profinet_io", 
                 deviceTypeInfo: new DeviceTypeInfo(
                     nodeTypeName: "profinet_io", 
                     version: "1", 
@@ -51,17 +51,17 @@ namespace AplSwitchesFimlet
                     manufacturerId: ManufacturerId, 
                     deviceType: 0x2005, 
                     revision: new DeviceRevision(1)), 
-                displayName: "Ethernet-APL Rail Switch ic", 
-                factories: null, 
-                hwDescriptionIndexes: null, 
+                description: "Ethernet-APL Rail Switch ic", 
+                deviceIdentityProvider: null, 
+                activeDeviceSelectorFactory: null, 
                 nodeNameFactory: new NodeNameFactory("ARS, {tag}"), 
-                textRepresentation: new NodeNameFactory("{tag}"), 
+                sourceNameFactory: new NodeNameFactory("{tag}"), 
                 scannerFactory: new ChannelScannerFactory(), 
-                sessionTimeoutInMinutes: null, 
-                possibleChannels: new[] { profibusPaChannelNodeType }));
+                maxPendingExecutionContextsPerModule: null, 
+                channelNodeTypes: new[] { profibusPaChannelNodeType }));
 
             gatewayNodeTypes.Add(new GatewayNodeType(
-                nodeTypeName: "profinet_io", 
+                communicationProfile: "profinet_io", 
                 deviceTypeInfo: new DeviceTypeInfo(
                     nodeTypeName: "profinet_io", 
                     version: "1", 
@@ -69,14 +69,14 @@ namespace AplSwitchesFimlet
                     manufacturerId: ManufacturerId, 
                     deviceType: 0x2006, 
                     revision: new DeviceRevision(1)), 
-                displayName: "Ethernet-APL Rail Switch ia", 
-                factories: null, 
-                hwDescriptionIndexes: null, 
+                description: "Ethernet-APL Rail Switch ia", 
+                deviceIdentityProvider: null, 
+                activeDeviceSelectorFactory: null, 
                 nodeNameFactory: new NodeNameFactory("ARS, {tag}"), 
-                textRepresentation: new NodeNameFactory("{tag}"), 
+                sourceNameFactory: new NodeNameFactory("{tag}"), 
                 scannerFactory: new ChannelScannerFactory(), 
-                sessionTimeoutInMinutes: null, 
-                possibleChannels: new[] { profibusPaChannelNodeType }));
+                maxPendingExecutionContextsPerModule: null, 
+                channelNodeTypes: new[] { profibusPaChannelNodeType }));
 
             return new GatewayFimlet("Ethernet-APL Switches", gatewayNodeTypes);
         }

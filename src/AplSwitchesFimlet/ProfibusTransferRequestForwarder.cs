@@ -80,8 +80,8 @@ namespace AplSwitchesFimlet
             }
 
             // Status Error with code 0x8056 or 0x8057 is let through so the PROFIBUS error bytes
-            // can still be parsed and returned; every other non-Ok status throws.
-            if(FB_Call.FB_Call_Status.Ok != fbCallResponse.Status)
+            // can still be parsed and returned; every other non-Done status throws.
+            if(FB_Call.FB_Call_Status.Done != fbCallResponse.Status)
             {
                 if (FB_Call.FB_Call_Status.Error != fbCallResponse.Status)
                 {

@@ -4,7 +4,6 @@ using System.Net;
 using System.Xml.Linq;
 using System.Globalization;
 using System.Diagnostics;
-using DRAVEVIO.FieldDevice.Communication.Services.Utility;
 
 namespace DRAVEVIO.DeviceManagement.Fimlet.Infrastructure.ProtocolHelpers
 {
@@ -139,7 +138,7 @@ namespace DRAVEVIO.DeviceManagement.Fimlet.Infrastructure.ProtocolHelpers
         /// Must contain a hexbinary string of up to 255 bytes in case of operation=WRITE.
         /// </param>
         internal static XElement CreateSendDataElement(ProfinetOperationType operation, ushort api, ushort slot, ushort subslot, ushort index,
-            string hexBinaryRequestData)
+            string hexBinaryRequestData = null)
         {
             // READ rejects any data, but WRITE is not checked here, so a WRITE with null data is
             // sent with an empty REQUEST.
