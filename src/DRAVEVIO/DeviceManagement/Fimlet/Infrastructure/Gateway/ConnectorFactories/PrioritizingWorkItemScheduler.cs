@@ -72,6 +72,7 @@ namespace DRAVEVIO.DeviceManagement.Fimlet.Infrastructure.Gateway.ConnectorFacto
 
                 _waitingWorkItems.Remove(next);
                 next.CancellationRegistration.Dispose();
+                UpdateMaximumQueuedPriority();
                 _runningWorkItems++;
                 _ = RunAsync(next);
             }
