@@ -36,9 +36,9 @@ namespace DeviceManagementHost
 
         public IGatewayFimlet Fimlet { get; private set; }
 
-        public OperationContext NewOperation(TransferPriority priority = TransferPriority.Normal)
+        public OperationContext NewOperation()
         {
-            return new OperationContext("invoke-" + ++_invokeCount, priority);
+            return new OperationContext("invoke-" + ++_invokeCount);
         }
 
         public IReadOnlyList<DeviceTypeInfo> Load()

@@ -3,7 +3,6 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Xml.Linq;
-using AplSwitchesFimlet;
 using AplSwitchesFimlet.Helper;
 using DRAVEVIO.DeviceManagement.Fimlet.Infrastructure.ProtocolHelpers;
 using Xunit;
