@@ -60,10 +60,11 @@ namespace AplSwitchesFimlet.Tests
         [Fact]
         public void RealIdentificationDataBlockListsApisSlotsAndSubslots()
         {
-            var block = new RealIdentificationDataBlock(Hex(
+            var data = Hex(
                 "0013 002C 0101 0001 00004600 0002" +
                 "0001 000000AA 0001 0001 00000011" +
-                "0002 000000BB 0002 0001 00000021 0002 00000022"));
+                "0002 000000BB 0002 0001 00000021 0002 00000022");
+            var block = new RealIdentificationDataBlock(data);
 
             var api = Assert.Single(block.Apis);
             Assert.Equal(0x4600u, api.ApiNumber);
@@ -71,6 +72,7 @@ namespace AplSwitchesFimlet.Tests
             Assert.Equal(0xBBu, api.Slots[1].ModuleIdentNumber);
             Assert.Equal(new ushort[] { 1, 2 }, api.Slots[1].Subslots.Select(subslot => subslot.SubslotNumber));
             Assert.Equal(0x22u, api.Slots[1].Subslots[1].SubmoduleIdentNumber);
+            Assert.Equal(data, block.Serialize());
 
             // wrong block type, wrong version, declared length not the data's
             Assert.Throws<InvalidDataException>(() => new RealIdentificationDataBlock(Hex("0014 0004 0101 0000")));
@@ -89,6 +91,10 @@ namespace AplSwitchesFimlet.Tests
             var discovery = new ProfibusDiscoveryData(table);
             Assert.Equal(new[] { (byte)3, (byte)126 }, discovery.DiscoveredDevices.Keys.OrderBy(address => address));
             Assert.Equal(0x1234, discovery.DiscoveredDevices[3]);
+
+            var built = new ProfibusDiscoveryData();
+            built.DiscoveredDevices.Add(3, 0x1234);
+            Assert.Equal(0x1234, Assert.Single(new ProfibusDiscoveryData(built.Serialize()).DiscoveredDevices).Value);
 
             table[3] = 2;
             Assert.Throws<InvalidDataException>(() => new ProfibusDiscoveryData(table));

@@ -29,6 +29,9 @@ namespace AplSwitchesFimlet.Helper
 
         public ProfibusDiscoveryData()
         {
+            _blockVersionHigh = DefaultBlockVersionHigh;
+            _blockVersionLow = DefaultBlockVersionLow;
+            _fieldbusSpecificType = DefaultFieldbusSpecificType;
             _discoveredDevices = new Dictionary<byte, ushort>();
         }
 

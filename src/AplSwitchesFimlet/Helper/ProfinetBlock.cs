@@ -83,7 +83,7 @@ namespace AplSwitchesFimlet.Helper
                 throw new InvalidDataException(string.Format("Payload size exceeds maximum allowed size of {0}", MaxPayloadSize));
             }
 
-            // This writes the length without the block type.
+            writer.Write(_blockType);
             ushort blockLength = (ushort)(_blockData.Length + 2); // + 2 because of block version
             writer.Write(blockLength);
 

@@ -194,9 +194,7 @@ namespace AplSwitchesFimlet.Helper
             SerializePayload(dataWriter);
 
             _blockData = dataMS.ToArray();
-            // The outer writer is closed before the base writes to it; the base must be able to
-            // work with the writer in this state.
-            writer.Close();          // write/flush data in order to let the reader switch Endianness. 
+            dataWriter.Close();
 
             base.SerializeInternal(writer);
         }
