@@ -562,9 +562,7 @@ namespace AplSwitchesFimlet.Helper
 
                 _dataLength = reader.ReadByte();
 
-                // Only a length shorter than the remaining bytes is rejected; a longer one is left
-                // to ReadBytes.
-                if (_dataLength < reader.BytesLeft)
+                if (_dataLength != reader.BytesLeft)
                 {
                     throw new InvalidDataException("Passed data is incosistent. Declared data length does not match the size of the real data.");
                 }
