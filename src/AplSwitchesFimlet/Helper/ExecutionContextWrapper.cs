@@ -1,4 +1,4 @@
-using System.Collections.Generic;
+using System.Collections.Concurrent;
 using System.Threading;
 
 namespace AplSwitchesFimlet.Helper
@@ -19,7 +19,7 @@ namespace AplSwitchesFimlet.Helper
         private static readonly bool _useStaticSemaphore = false;
 
         private static readonly SemaphoreSlim _staticAccessSem;
-        private static readonly Dictionary<object, SemaphoreSlim> _gatewaySemaphoreDictionary;
+        private static readonly ConcurrentDictionary<object, SemaphoreSlim> _gatewaySemaphoreDictionary;
 
         static ExecutionContextWrapper()
         {
@@ -28,7 +28,7 @@ namespace AplSwitchesFimlet.Helper
             if (_useStaticSemaphore)
                 _staticAccessSem = new SemaphoreSlim(1, 1);
             else
-                _gatewaySemaphoreDictionary = new Dictionary<object, SemaphoreSlim>();
+                _gatewaySemaphoreDictionary = new ConcurrentDictionary<object, SemaphoreSlim>();
         }
 
         public static async Task ExecuteAsync(
@@ -44,8 +44,8 @@ namespace AplSwitchesFimlet.Helper
                 return;
             }
 
-            // The dictionary is read and written here without a lock, so two first calls for the
-            // same lockObj can each create their own semaphore.
+            // Two first calls for the same lockObj may each create a semaphore; GetOrAdd hands both
+            // the one that was stored first.
             SemaphoreSlim accessSem = null;
             if (_useStaticSemaphore)
             {
@@ -59,7 +59,7 @@ namespace AplSwitchesFimlet.Helper
             if (accessSem == null)
             {
                 accessSem = new SemaphoreSlim(1, 1);
-                _gatewaySemaphoreDictionary[lockObj] = accessSem;
+                accessSem = _gatewaySemaphoreDictionary.GetOrAdd(lockObj, accessSem);
             }
 
             // Cancelling while waiting throws before the try block, so Release is only reached
