@@ -5,6 +5,8 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Xml.Linq;
 using DeviceManagementHost;
+using DRAVEVIO.DeviceManagement.Fimlet.Infrastructure.Gateway;
+using DRAVEVIO.DeviceManagement.Fimlet.Infrastructure.Gateway.NodeNameFactories;
 using DRAVEVIO.DeviceManagement.Fimlet.Interfaces.V1.Gateway;
 using Xunit;
 
@@ -47,6 +49,11 @@ namespace AplSwitchesFimlet.Tests
 
             Assert.Equal(new ushort[] { 0x2005, 0x2006 }, deviceTypes.Select(deviceType => deviceType.DeviceModel));
             Assert.All(deviceTypes, deviceType => Assert.Equal(("profinet_io", 93u), (deviceType.CommunicationProfile, deviceType.ManufacturerId)));
+
+            // a node type without scanner has no channel node types, given or not
+            var deviceTypeInfo = new DeviceTypeInfo("profinet_io", "1", "", 93, 0x2005, null);
+            Assert.Empty(new GatewayNodeType("profinet_io", deviceTypeInfo, "", nodeNameFactory: new NodeNameFactory("{tag}")).ChannelNodeTypes);
+            Assert.Equal(1, new GatewayNodeType("profinet_io", deviceTypeInfo, "", nodeNameFactory: new NodeNameFactory("{tag}"), maxPendingExecutionContextsPerModule: 1, channelNodeTypes: null).MaxPendingExecutionContextsPerModule);
         }
 
         [Fact]

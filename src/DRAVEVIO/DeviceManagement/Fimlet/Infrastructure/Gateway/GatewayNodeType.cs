@@ -33,7 +33,7 @@ namespace DRAVEVIO.DeviceManagement.Fimlet.Infrastructure.Gateway
             }
             // Channel node types and a scanner factory must be given together or not at all: only
             // scanning creates child channel nodes.
-            if (scannerFactory == null && channelNodeTypes != null)
+            if (scannerFactory == null && channelNodeTypes?.Length > 0)
             {
                 throw new ArgumentException($"{nameof(scannerFactory)} must not be null if {nameof(channelNodeTypes)} are provided");
             }
@@ -61,7 +61,7 @@ namespace DRAVEVIO.DeviceManagement.Fimlet.Infrastructure.Gateway
 
                 // The per-module and per-channel limits are exclusive, so no
                 // GenericConnectorFactory channel type may also set its own limit.
-                foreach (ChannelNodeType channelNodeType in channelNodeTypes)
+                foreach (ChannelNodeType channelNodeType in channelNodeTypes ?? new ChannelNodeType[0])
                 {
                     if (channelNodeType.ConnectorFactory is ConnectorFactories.GenericConnectorFactory channelNodeConnectorFactory)
                     {
