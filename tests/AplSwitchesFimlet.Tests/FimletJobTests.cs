@@ -206,5 +206,35 @@ namespace AplSwitchesFimlet.Tests
             Assert.Equal(GatewayFimletErrorCode.NodeConnectionFailed, error.ErrorCode);
             Assert.Throws<InvalidOperationException>(() => switchNode.RemoveParentChannel(host.Channel));
         }
+
+        [Fact]
+        public void SwitchNodeConnectionStaysClosedOnceDisconnected()
+        {
+            using var host = LoadedHost();
+            var switchNode = host.CreateSwitchNode();
+            host.WorkerThread.Run(async () =>
+            {
+                var operation = host.NewOperation();
+                var connection = await switchNode.ConnectAsync(operation);
+                IConnection profinetConnection = null;
+                await connection.ExecuteAsync(operation, executionContext => Task.FromResult(profinetConnection = executionContext.Connection));
+                var changes = 0;
+                connection.PropertyChanged += (sender, e) => changes++;
+                await connection.DisconnectAsync(operation);
+                await profinetConnection.DisconnectAsync(operation);
+                Assert.Equal(1, changes);
+
+                // the connection is lost and cannot be repaired before the disconnect
+                connection = await switchNode.ConnectAsync(operation);
+                switchNode.RemoveParentChannel(host.Channel);
+                await Assert.ThrowsAsync<GatewayFimletException>(() => connection.ExecuteAsync(operation, executionContext =>
+                    throw new GatewayFimletException(GatewayFimletErrorCode.BoundDuringExecuteConnectionLost, executionContext.Connection.ConnectedChannel, "lost")));
+                await connection.DisconnectAsync(operation);
+                switchNode.AddOrUpdateParentChannel(host.Channel, new[] { host.Switch.ConnectionPoint });
+                var executed = false;
+                await Assert.ThrowsAsync<GatewayFimletException>(() => connection.ExecuteAsync(operation, executionContext => Task.FromResult(executed = true)));
+                Assert.False(executed);
+            });
+        }
     }
 }

@@ -221,8 +221,9 @@ namespace DRAVEVIO.DeviceManagement.Fimlet.Infrastructure.Gateway.ConnectorFacto
                     await CloseWrappedConnectionAsync(operationContext);
                     break;
 
-                // The repaired connection is closed once the repair completes. A failed repair is
-                // ignored here because disconnecting must not throw for it.
+                // The repaired connection is closed once the repair completes. A failed repair
+                // leaves the proxy Closed and is ignored here because disconnecting must not throw
+                // for it.
                 case WrappedConnectionState.RepairingConnection:
                     try
                     {
@@ -230,7 +231,9 @@ namespace DRAVEVIO.DeviceManagement.Fimlet.Infrastructure.Gateway.ConnectorFacto
                         await CloseWrappedConnectionAsync(operationContext);
                     }
                     catch (GatewayFimletException)
-                    { }
+                    {
+                        EnterClosedState();
+                    }
                     break;
 
                 // The repair task is awaited only to observe its exception.
@@ -241,6 +244,7 @@ namespace DRAVEVIO.DeviceManagement.Fimlet.Infrastructure.Gateway.ConnectorFacto
                     }
                     catch (GatewayFimletException)
                     { }
+                    EnterClosedState();
                     break;
                 case WrappedConnectionState.Closed:
                 default:
@@ -365,7 +369,7 @@ namespace DRAVEVIO.DeviceManagement.Fimlet.Infrastructure.Gateway.ConnectorFacto
 
                 case WrappedConnectionState.Closed:
                     // connect was not called or failed
-                    break;
+                    throw new GatewayFimletException(GatewayFimletErrorCode.NodeConnectionFailed, null, "Not connected");
 
                 case WrappedConnectionState.Opening:
                     break;
@@ -647,7 +651,7 @@ namespace DRAVEVIO.DeviceManagement.Fimlet.Infrastructure.Gateway.ConnectorFacto
             _workerThread.AssertThreadAffinity();
             _logger.Debug(() => "EnterClosedState");
             _wrappedConnectionState = WrappedConnectionState.Closed;
-            _wrappedConnection = null;
+            SetWrappedConnection(null);
         }
 
         /// <summary>
