@@ -213,7 +213,7 @@ namespace DRAVEVIO.DeviceManagement.Fimlet.Infrastructure.Gateway
             catch (GatewayFimletException error)
             {
                 _logger.Error(() => ToString() + ": Connecting failed" + Environment.NewLine
-                                                + "- scanned child node: " + _scannedNodeElement.ToString(SaveOptions.DisableFormatting) + Environment.NewLine
+                                                + "- scanned child node: " + scannedChildNodeElement.ToString(SaveOptions.DisableFormatting) + Environment.NewLine
                                                 + "- invokeId: " + invokeId,
                     error);
 

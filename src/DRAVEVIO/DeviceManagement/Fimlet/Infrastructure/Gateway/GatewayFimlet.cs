@@ -100,7 +100,7 @@ namespace DRAVEVIO.DeviceManagement.Fimlet.Infrastructure.Gateway
             var gatewayNodeType = FindGatewayNodeType(parentChannelNode, scannedNodeElements[0]);
             if (gatewayNodeType is null)
             {
-                var message = $"No matching gateway node type found for {scannedNodeElements?.ToString()}";
+                var message = $"No matching gateway node type found for {scannedNodeElements[0]}";
                 _logger.Error(() => message);
                 throw new GatewayFimletException(GatewayFimletErrorCode.NoSuitableFimletFound, parentChannelNode, message);
             }

@@ -48,11 +48,7 @@ namespace DRAVEVIO.DeviceManagement.Fimlet.Infrastructure.Gateway.ScannerFactori
 
             public Task ScanAsync(IFimOperationContext operationContext, ScanNotification scanNotification)
             {
-                // The notification task is not awaited, so its failures are not seen by the
-                // caller.
-                scanNotification(ScanState.NodeAvailable, _owner._scannedNodeElements);
-
-                return Task.CompletedTask;
+                return scanNotification(ScanState.NodeAvailable, _owner._scannedNodeElements);
             }
         }
     }
