@@ -48,21 +48,21 @@ namespace AplSwitchesFimlet
             logger.Debug( () => $"{nameof(ProfibusTransferRequestForwarder)} > HandleRequestAsync > Channel={fap.Channel} > started > {request}");
 
             ProfibusProtocol.OperationType operationType;
-            ushort fapIdx;
-            ushort fapLen;
+            ushort slot;
+            ushort index;
             byte[] fapValue;
-            ProfibusProtocol.ParseSendDataElement(request, out operationType, out fapIdx, out fapLen, out fapValue);
+            ProfibusProtocol.ParseSendDataElement(request, out operationType, out slot, out index, out fapValue);
             
             FB_Call_Profibus request_PB;
             if (operationType == ProfibusProtocol.OperationType.WRITE)
             {
-                // Index and length are cut to a byte; a value above 255 keeps only its low 8 bits.
-                request_PB = FB_Call_Profibus.CreateWriteRequest(address, (byte)fapIdx, (byte)fapLen, fapValue);
+                // Slot and index are cut to a byte; a value above 255 keeps only its low 8 bits.
+                request_PB = FB_Call_Profibus.CreateWriteRequest(address, (byte)slot, (byte)index, fapValue);
             }
             else
             {
                 // Reads ask for at most 240 bytes whatever length the request carries.
-                request_PB = FB_Call_Profibus.CreateReadRequest(address, (byte)fapIdx, (byte)fapLen, 240);
+                request_PB = FB_Call_Profibus.CreateReadRequest(address, (byte)slot, (byte)index, 240);
             }
             
             FB_Call fbCallResponse = null;
@@ -88,13 +88,13 @@ namespace AplSwitchesFimlet
                     logger.Error( () => $"{nameof(ProfibusTransferRequestForwarder)} > HandleRequestAsync > Channel={fap.Channel} > Unexpected FBCall status received!: {fbCallResponse.ControlOrStatusRaw.ToString()}");
                     throw new GatewayFimletException(GatewayFimletErrorCode.FieldbusConnectionLost, connection.ConnectedChannel, "Unexpected FBCall status received!", null);
                 }
-                if (fbCallResponse.ErrorCode == 0x9215)
+                if (fbCallResponse.ErrorCode == (ushort)FB_Call.FB_Call_ErrorCode.NoPaDevice)
                 {
                     logger.Error( () => $"{nameof(ProfibusTransferRequestForwarder)} > HandleRequestAsync > Channel={fap.Channel} > No response from Profibus device (FBCall Ind)");
                     throw new GatewayFimletException(GatewayFimletErrorCode.FieldbusConnectionLost, connection.ConnectedChannel, "No response from Profibus device (FBCall Ind)", null);
                 }
-                if ((fbCallResponse.ErrorCode != 0x8057) &&
-                    (fbCallResponse.ErrorCode != 0x8056))
+                if ((fbCallResponse.ErrorCode != (ushort)FB_Call.FB_Call_ErrorCode.FieldbusReadError) &&
+                    (fbCallResponse.ErrorCode != (ushort)FB_Call.FB_Call_ErrorCode.FieldbusWriteError))
                 {
                     logger.Error( () => $"{nameof(ProfibusTransferRequestForwarder)} > HandleRequestAsync > Channel={fap.Channel} > Unkown FBCall error code received!: {fbCallResponse.ErrorCode.ToString()}");
                     throw new GatewayFimletException(GatewayFimletErrorCode.FieldbusConnectionLost, connection.ConnectedChannel, "Unkown FBCall error code received!", null);
