@@ -54,7 +54,7 @@ namespace AplSwitchesFimlet.Helper
             if (_endian == Endianness.BigEndian)
                 Array.Reverse(bytes);
 
-            return (ushort)((int)bytes[0] | (int)bytes[1] << 8);
+            return (ushort)(bytes[0] | bytes[1] << 8);
         }
 
         public override uint ReadUInt32()
@@ -63,7 +63,7 @@ namespace AplSwitchesFimlet.Helper
             if (_endian == Endianness.BigEndian)
                 Array.Reverse(bytes);
 
-            return (uint)bytes[0] | (uint)((int)bytes[1] << 8) | (uint)bytes[2] << 16 | (uint)bytes[3] << 24;
+            return (uint)bytes[0] | (uint)(bytes[1] << 8) | (uint)bytes[2] << 16 | (uint)bytes[3] << 24;
         }
 
         public override ulong ReadUInt64()
@@ -81,7 +81,7 @@ namespace AplSwitchesFimlet.Helper
             if (_endian == Endianness.BigEndian)
                 Array.Reverse(bytes);
 
-            return (short)((int)bytes[0] | (int)bytes[1] << 8);
+            return (short)(bytes[0] | bytes[1] << 8);
         }
 
         public override int ReadInt32()
@@ -92,7 +92,7 @@ namespace AplSwitchesFimlet.Helper
 
             // The top byte is shifted into the sign bit, so 0xFF 0xFF 0xFF 0xFF read big-endian
             // gives -1.
-            return (int)bytes[0] | (int)bytes[1] << 8 | (int)bytes[2] << 16 | bytes[3] << 24;
+            return bytes[0] | bytes[1] << 8 | bytes[2] << 16 | bytes[3] << 24;
         }
 
         public override long ReadInt64()

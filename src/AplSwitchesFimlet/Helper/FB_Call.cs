@@ -192,8 +192,8 @@ namespace AplSwitchesFimlet.Helper
 
         protected override void SerializeInternal(EndianBinaryWriter writer)
         {
-            ((BinaryWriter)writer).Write(_blockVersionHigh);
-            ((BinaryWriter)writer).Write(_blockVersionLow);
+            writer.Write(_blockVersionHigh);
+            writer.Write(_blockVersionLow);
             writer.Write(_fieldbusSpecificType);
             writer.Write(_controlOrStatus);
             writer.Write(_errorCode);
@@ -608,9 +608,9 @@ namespace AplSwitchesFimlet.Helper
                 throw new ArgumentException("writer must be adjusted to big endian!", nameof(writer));
             }
 
-            ((BinaryWriter)writer).Write(_deviceAddress);
-            ((BinaryWriter)writer).Write(_slot);
-            ((BinaryWriter)writer).Write(_index);
+            writer.Write(_deviceAddress);
+            writer.Write(_slot);
+            writer.Write(_index);
 
             if (_dataLength != _data.Length && _data.Length != 0)
             {
@@ -618,12 +618,12 @@ namespace AplSwitchesFimlet.Helper
             }
 
             // The length is written as one byte, so 255 is the largest value that fits.
-            if (_dataLength > 255)
+            if (_dataLength > byte.MaxValue)
             {
-                throw new InvalidDataException(string.Format("Maximum data length is {0} bytes but _dataLength is {1}.", (byte)255, _dataLength));
+                throw new InvalidDataException(string.Format("Maximum data length is {0} bytes but _dataLength is {1}.", byte.MaxValue, _dataLength));
             }
 
-            ((BinaryWriter)writer).Write((byte)_dataLength);
+            writer.Write((byte)_dataLength);
             if (_data.Length > 0)
             {
                 writer.Write(_data);

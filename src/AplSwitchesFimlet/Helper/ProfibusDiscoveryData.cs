@@ -102,8 +102,8 @@ namespace AplSwitchesFimlet.Helper
 
         protected override void SerializeInternal(EndianBinaryWriter writer)
         {
-            ((BinaryWriter)writer).Write(_blockVersionHigh);
-            ((BinaryWriter)writer).Write(_blockVersionLow);
+            writer.Write(_blockVersionHigh);
+            writer.Write(_blockVersionLow);
 
             writer.Write(_fieldbusSpecificType);
 

@@ -87,8 +87,8 @@ namespace AplSwitchesFimlet.Helper
             ushort blockLength = (ushort)(_blockData.Length + 2); // + 2 because of block version
             writer.Write(blockLength);
 
-            ((BinaryWriter)writer).Write(_blockVersionHigh);
-            ((BinaryWriter)writer).Write(_blockVersionLow);
+            writer.Write(_blockVersionHigh);
+            writer.Write(_blockVersionLow);
 
             /// Everything before this is the header common to all blocks. Everything after is the specific payload of this PROFINET block.
             if (_blockData != null && _blockData.Length > 0)
