@@ -5,7 +5,6 @@ using AplSwitchesFimlet.Helper;
 using System;
 using System.Collections.Generic;
 using System.Xml.Linq;
-using ChannelScannerFactory = AplSwitchesFimlet.ChannelScannerFactory;
 
 namespace AplSwitchesFimlet
 {
@@ -117,17 +116,17 @@ namespace AplSwitchesFimlet
                     }
                     else
                     {
-                        var PNIOBinaryReader = new EndianBinaryReader(readIamResponse.ResponseData, Endianness.BigEndian);
-                        var major = PNIOBinaryReader.ReadByte();
+                        var reader = new EndianBinaryReader(readIamResponse.ResponseData, Endianness.BigEndian);
+                        var major = reader.ReadByte();
                         if(major != 0x01)
                         {
                             _logger.Error(() => $"ScanForProfibusDevicesAsync: ReadIam: Invalid PNIO major version returned! Expected=1; Received={major}");
                         }
                         else
                         {
-                            PNIOBinaryReader.ReadBytes(3); // minor(1 byte) + rev(2 bytes)
-                            var dpSlaveLocation = PNIOBinaryReader.ReadByte();
-                            var returnedAddress = PNIOBinaryReader.ReadByte();
+                            reader.ReadBytes(3); // minor(1 byte) + rev(2 bytes)
+                            var dpSlaveLocation = reader.ReadByte();
+                            var returnedAddress = reader.ReadByte();
                             // A reply that names a different address is not trusted; the device is
                             // still listed, with no manufacturer, order or serial data.
                             if (returnedAddress != deviceAddress)
@@ -136,18 +135,18 @@ namespace AplSwitchesFimlet
                             }
                             else
                             {
-                                PNIOBinaryReader.ReadBytes(6); // identnumber of read device(4 bytes)+ident number setpoint(2 bytes)
-                                PNIOBinaryReader.ReadBytes(40); // diagnosis(40 bytes)
-                                var localFieldbusId = PNIOBinaryReader.ReadByte();
-                                var localFieldbusBusProfile = PNIOBinaryReader.ReadByte();
+                                reader.ReadBytes(6); // identnumber of read device(4 bytes)+ident number setpoint(2 bytes)
+                                reader.ReadBytes(40); // diagnosis(40 bytes)
+                                var localFieldbusId = reader.ReadByte();
+                                var localFieldbusBusProfile = reader.ReadByte();
                                 // Manufacturer, order id and serial number are read only when the
                                 // local fieldbus id is 0x00 and the profile is 0x36; any other
                                 // pair leaves the defaults.
                                 if(localFieldbusId == 0x00 && localFieldbusBusProfile == 0x36)
                                 {
-                                    manufacturerId = PNIOBinaryReader.ReadUInt16();
-                                    orderId = ProfibusFapChannelNameData.TransformDeviceString(PNIOBinaryReader.ReadBytes(20));
-                                    serialNumber = ProfibusFapChannelNameData.TransformDeviceString(PNIOBinaryReader.ReadBytes(16));
+                                    manufacturerId = reader.ReadUInt16();
+                                    orderId = ProfibusFapChannelNameData.TransformDeviceString(reader.ReadBytes(ProfibusProtocol.ImLengthOrderId));
+                                    serialNumber = ProfibusFapChannelNameData.TransformDeviceString(reader.ReadBytes(ProfibusProtocol.ImLengthSerialNumber));
                                 }
                             }
                         }

@@ -102,15 +102,15 @@ namespace DRAVEVIO.DeviceManagement.Fimlet.Infrastructure.ProtocolHelpers
             var position = (string)connectionPointElement.Attribute(PositionAttributeName);
 
             var ip4AddressAttribute = connectionPointElement.Attribute(Ipv4AddressAttributeName);
-            var ipEnable4 = ip4AddressAttribute != null ? (string) ip4AddressAttribute : string.Empty;
+            var ipv4Address = ip4AddressAttribute != null ? (string) ip4AddressAttribute : string.Empty;
             var dnsAddressAttribute = connectionPointElement.Attribute(DNSNameAttributeName);
-            var dnsEnable = dnsAddressAttribute != null ? (string)dnsAddressAttribute : string.Empty;
+            var dnsName = dnsAddressAttribute != null ? (string)dnsAddressAttribute : string.Empty;
             var submaskAttribute = connectionPointElement.Attribute(SubnetMaskAttributeName);
             var subnetMask = submaskAttribute != null ? (string)submaskAttribute : string.Empty;
             var gatewayAttribute = connectionPointElement.Attribute(GateWayAttributeName);
             var gateway = gatewayAttribute != null ? (string)gatewayAttribute : string.Empty;
 
-            return new ProfinetConnectionPoint(macAddress, vendorId, deviceId, ipEnable4, subnetMask, gateway, dnsEnable, position);
+            return new ProfinetConnectionPoint(macAddress, vendorId, deviceId, ipv4Address, subnetMask, gateway, dnsName, position);
         }
 
         /// <summary>

@@ -89,11 +89,11 @@ namespace DRAVEVIO.DeviceManagement.Fimlet.Infrastructure.Gateway.ConnectorFacto
 
             // Check if already forwarded workitem have lower priority and increase the priority of that item so that 
             // it will be prioritized over this new one. This prevent blocking of queue items not fitting the target capacity
-            ForwardedWorkItem forwaredeItemWithLowerPriority = _workItemsForwardedToParent.FirstOrDefault(queuedWorkItem => queuedWorkItem.DynamicPriority.Priority  < dynamicPriority.Priority);
-            if (forwaredeItemWithLowerPriority != null)
+            ForwardedWorkItem forwardedItemWithLowerPriority = _workItemsForwardedToParent.FirstOrDefault(queuedWorkItem => queuedWorkItem.DynamicPriority.Priority  < dynamicPriority.Priority);
+            if (forwardedItemWithLowerPriority != null)
             {
-                _logger.Info(() => $"WorkItem {invokeId} with priority {dynamicPriority.Priority} boosts workitem {forwaredeItemWithLowerPriority.OperationContext.InvokeId} with priority {forwaredeItemWithLowerPriority.DynamicPriority.Priority} to prevent blocking queue");
-                forwaredeItemWithLowerPriority.DynamicPriority.Boost(dynamicPriority.Priority);
+                _logger.Info(() => $"WorkItem {invokeId} with priority {dynamicPriority.Priority} boosts workitem {forwardedItemWithLowerPriority.OperationContext.InvokeId} with priority {forwardedItemWithLowerPriority.DynamicPriority.Priority} to prevent blocking queue");
+                forwardedItemWithLowerPriority.DynamicPriority.Boost(dynamicPriority.Priority);
             }
 
             await _workItemScheduler.ScheduleAsync(invokeId, async () =>
