@@ -17,7 +17,7 @@ namespace AplSwitchesFimlet
         /// Shared by both device type infos below; the two models differ only in device type and
         /// display name.
         /// </summary>
-        private uint ManufacturerId = 93;
+        private const uint ManufacturerId = 93;
 
         public IGatewayFimlet Create()
         {
@@ -26,8 +26,8 @@ namespace AplSwitchesFimlet
             // One channel node type instance is shared by both gateway types, so its scanner, name
             // factories and connector are reused for either switch model.
             var profibusPaChannelNodeType = new ChannelNodeType(
-                scannedNodeElementName: "ProfibusPa", 
-                communicationProfile: "profibus_pa", 
+                scannedNodeElementName: ChannelScannerFactory.ProfibusPaChannelIdentifier, 
+                communicationProfile: ProfibusProtocol.CommunicationProfilePa, 
                 communicationDirection: null, 
                 channelNameFactory: new ChannelNameFactory(), 
                 scannerFactory: new ProfibusScannerFactory(), 
@@ -43,9 +43,9 @@ namespace AplSwitchesFimlet
             // Both gateway entries use the same node type name "profinet_io"; the device type
             // value in the device type info is what tells the two models apart.
             gatewayNodeTypes.Add(new GatewayNodeType(
-                communicationProfile: "profinet_io", 
+                communicationProfile: ProfinetProtocol.CommunicationProfile, 
                 deviceTypeInfo: new DeviceTypeInfo(
-                    nodeTypeName: "profinet_io", 
+                    nodeTypeName: ProfinetProtocol.CommunicationProfile, 
                     version: "1", 
                     branch: "", 
                     manufacturerId: ManufacturerId, 
@@ -61,9 +61,9 @@ namespace AplSwitchesFimlet
                 channelNodeTypes: new[] { profibusPaChannelNodeType }));
 
             gatewayNodeTypes.Add(new GatewayNodeType(
-                communicationProfile: "profinet_io", 
+                communicationProfile: ProfinetProtocol.CommunicationProfile, 
                 deviceTypeInfo: new DeviceTypeInfo(
-                    nodeTypeName: "profinet_io", 
+                    nodeTypeName: ProfinetProtocol.CommunicationProfile, 
                     version: "1", 
                     branch: "", 
                     manufacturerId: ManufacturerId, 

@@ -2,6 +2,7 @@ namespace AplSwitchesFimlet.Helper
 {
     using System.Collections.Generic;
     using System.IO;
+    using DRAVEVIO.DeviceManagement.Fimlet.Infrastructure.ProtocolHelpers;
 
     internal class ProfibusDiscoveryData : ProfinetDataBase
     {
@@ -90,7 +91,7 @@ namespace AplSwitchesFimlet.Helper
 
             // Zero entries mean no device and are skipped, so the dictionary holds only occupied
             // addresses.
-            for (byte i = 0; i <= 126; i++)
+            for (byte i = 0; i <= ProfibusProtocol.MaxSlaveAddress; i++)
             {
                 var device = reader.ReadUInt16();
                 if (device != 0)
@@ -108,7 +109,7 @@ namespace AplSwitchesFimlet.Helper
             writer.Write(_fieldbusSpecificType);
 
             // Missing addresses are written back as 0, so the output is always the full 258 bytes.
-            for (byte i = 0; i <= 126; i++)
+            for (byte i = 0; i <= ProfibusProtocol.MaxSlaveAddress; i++)
             {
                 if (_discoveredDevices.TryGetValue(i, out ushort tDevice))
                 {

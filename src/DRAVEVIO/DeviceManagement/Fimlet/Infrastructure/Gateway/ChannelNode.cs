@@ -187,7 +187,6 @@ namespace DRAVEVIO.DeviceManagement.Fimlet.Infrastructure.Gateway
         {
             var invokeId = operationContext.InvokeId;
             var priority = operationContext.Priority.Priority;
-            var ct = operationContext.CancellationToken;
 
             _logger.Debug(() => ToString() + ": ConnectAsync started" + Environment.NewLine
                                 + "- scanned child node: " + scannedChildNodeElement.ToString(SaveOptions.DisableFormatting) + Environment.NewLine
@@ -263,7 +262,6 @@ namespace DRAVEVIO.DeviceManagement.Fimlet.Infrastructure.Gateway
         {
             var invokeId = operationContext.InvokeId;
             var priority = operationContext.Priority.Priority;
-            var ct = operationContext.CancellationToken;
 
             _logger.Debug(() => ToString() + ": ScanAsync started" + Environment.NewLine
                                 + "- scanned child node: " + ScannedNodeElement.ToString(SaveOptions.DisableFormatting) + Environment.NewLine

@@ -182,7 +182,7 @@ namespace DRAVEVIO.DeviceManagement.Fimlet.Infrastructure.Gateway
             {
                 var connectionPoint = DRAVEVIO.DeviceManagement.Fimlet.Infrastructure.ProtocolHelpers.ProfinetProtocol.ParseConnectionPointElement(scannedNodeElement);
                 // Only the exact "profinet_io" profile and the device id are compared.
-                gatewayNodeType = _gatewayNodeTypes.FirstOrDefault(nodeType => nodeType.DeviceTypeInfo.CommunicationProfile == "profinet_io" && nodeType.DeviceTypeInfo.DeviceModel == connectionPoint.DeviceId);
+                gatewayNodeType = _gatewayNodeTypes.FirstOrDefault(nodeType => nodeType.DeviceTypeInfo.CommunicationProfile == DRAVEVIO.DeviceManagement.Fimlet.Infrastructure.ProtocolHelpers.ProfinetProtocol.CommunicationProfile && nodeType.DeviceTypeInfo.DeviceModel == connectionPoint.DeviceId);
             }
 
             // Null when the element name is none of the three connection point kinds or nothing

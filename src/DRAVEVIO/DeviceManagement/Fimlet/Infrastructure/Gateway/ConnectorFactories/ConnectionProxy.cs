@@ -63,8 +63,6 @@ namespace DRAVEVIO.DeviceManagement.Fimlet.Infrastructure.Gateway.ConnectorFacto
             _workerThread.AssertThreadAffinity();
 
             var invokeId = operationContext.InvokeId;
-            var transferPriority = operationContext.Priority.Priority;
-            var cancellationToken = operationContext.CancellationToken;
             // Each call wraps the current logger again, so repeated initializations nest invoke
             // ids.
             _logger = _logger.CreateSubLogger(invokeId);
