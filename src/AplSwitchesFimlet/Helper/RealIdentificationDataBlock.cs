@@ -50,7 +50,7 @@ namespace AplSwitchesFimlet.Helper
         /// Min serialized size of an instance of this type in
         /// number of bytes.
         /// </summary>
-        public const int MinSize = 8;
+        public new const int MinSize = 8;
 
         /// <summary>
         /// List of Api subobjects.
@@ -70,7 +70,7 @@ namespace AplSwitchesFimlet.Helper
 
         /// <summary>
         /// Initializes a new instance of the <see cref="RealIdentificationDataBlock"/> class 
-        /// from a byte array by calling the <see cref="Serializable.Deserialize(byte[])"/> method.
+        /// from a byte array by calling the <see cref="ProfinetDataBase.Deserialize(byte[])"/> method.
         /// </summary>
         /// <param name="data">The data which shall be deserialized.</param>
         public RealIdentificationDataBlock(byte[] data)
@@ -284,7 +284,7 @@ namespace AplSwitchesFimlet.Helper
 
             /// <summary>
             /// Initializes a new instance of the <see cref="Api"/> class 
-            /// from a byte array by calling the <see cref="Serializable.Deserialize(byte[])"/> method.
+            /// from a byte array by calling the <see cref="ProfinetDataBase.Deserialize(byte[])"/> method.
             /// </summary>
             /// <param name="data">The data.</param>
             public Api(byte[] data)
@@ -422,7 +422,7 @@ namespace AplSwitchesFimlet.Helper
 
             /// <summary>
             /// Initializes a new instance of the <see cref="Slot"/> class 
-            /// from a byte array by calling the <see cref="Serializable.Deserialize(byte[])"/> method.
+            /// from a byte array by calling the <see cref="ProfinetDataBase.Deserialize(byte[])"/> method.
             /// </summary>
             /// <param name="data">The data.</param>
             public Slot(byte[] data)
@@ -556,7 +556,7 @@ namespace AplSwitchesFimlet.Helper
 
             /// <summary>
             /// Initializes a new instance of the <see cref="Subslot"/> class 
-            /// from a byte array by calling the <see cref="Serializable.Deserialize(byte[])"/> method.
+            /// from a byte array by calling the <see cref="ProfinetDataBase.Deserialize(byte[])"/> method.
             /// </summary>
             /// <param name="data">The data.</param>
             public Subslot(byte[] data)
