@@ -40,7 +40,7 @@ namespace DRAVEVIO.DeviceManagement.Fimlet.Infrastructure.Gateway
             // Only the first parent channel contributes to the logger name. With no parent the
             // name becomes "ChannelNode..<Name>".
             var parentChannelNode = parentGatewayNode.ParentChannelNodes?.Keys.FirstOrDefault();
-            var parentName = parentChannelNode?.Name?.ToString() ?? string.Empty;
+            var parentName = parentChannelNode?.Name ?? string.Empty;
             _logger = FimletContext.Logger.CreateSubLogger("ChannelNode." + parentName + "." + Name);
 
             NodeContext = new GatewayNodeContext(FimletContext);

@@ -1,5 +1,0 @@
-
-
-namespace DRAVEVIO.DeviceManagement.Fimlet.Infrastructure.Gateway.ConnectorFactories
-{
-}
